@@ -453,7 +453,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             }
             catch (Exception ex)
             {
-                return new System.Data.DataTable();
+                throw;
             }
 
         }
@@ -468,7 +468,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             }
             catch (Exception ex)
             {
-                return new System.Data.DataSet();
+                throw;
             }
         }
 
@@ -482,7 +482,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             }
             catch (Exception ex)
             {
-                return new System.Data.DataTable();
+                throw;
             }
         }
 
@@ -495,7 +495,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             }
             catch (Exception ex)
             {
-                return new System.Data.DataSet();
+                throw;
             }
         }
     }

@@ -12,6 +12,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
     public class ApiException : Exception
     {
         public ApiException(string message, string url, string _extMsg = "")
+            : base(message)
         {
             Message = message;
             Url = url;
@@ -166,7 +167,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             StringBuilder sb = new StringBuilder();
             foreach (var i in p)
             {
-                sb.Append(string.Format("{0}={1}&", i.Key, i.Value));
+                sb.Append(string.Format("{0}={1}&", i.Key, System.Net.WebUtility.UrlEncode(i.Value)));
             }
 
             return sb.ToString().TrimEnd('&');
@@ -291,6 +292,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                     if (string.IsNullOrEmpty(reStr)) return default(T);
                     byte[] ret = Convert.FromBase64String(reStr);
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    formatter.Binder = new TableSerializationBinder();
                     using (System.IO.Stream ms = new System.IO.MemoryStream(ret))
                     {
                         var a = formatter.Deserialize(ms);
@@ -312,6 +314,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             {
                 byte[] ret = Convert.FromBase64String(rst);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Binder = new TableSerializationBinder();
                 using (System.IO.Stream ms = new System.IO.MemoryStream(ret))
                 {
                     var a = formatter.Deserialize(ms);
@@ -340,5 +343,30 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             }
         }
 
+    }
+
+    /// <summary>
+    /// 只允许DataTable/DataSet自身序列化时写入的类型，应答中其他类型一律拒绝，不予创建
+    /// </summary>
+    internal class TableSerializationBinder : System.Runtime.Serialization.SerializationBinder
+    {
+        private static readonly Type[] allowedTypes =
+        {
+            typeof(System.Data.DataTable), typeof(System.Data.DataSet), typeof(System.Data.SerializationFormat),
+            typeof(System.Data.SchemaSerializationMode), typeof(System.Data.MappingType), typeof(System.Data.DataSetDateTime),
+            typeof(System.Data.PropertyCollection), typeof(Version), typeof(System.Collections.ArrayList),
+            typeof(System.Collections.BitArray), typeof(System.Collections.Hashtable), typeof(Guid), typeof(DateTimeOffset),
+            typeof(object).Assembly.GetType("System.UnitySerializationHolder"),
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            var type = allowedTypes.FirstOrDefault(t => t.FullName == typeName);
+            if (type == null)
+            {
+                throw new System.Runtime.Serialization.SerializationException(string.Format("应答中不允许的类型：{0}", typeName));
+            }
+            return type;
+        }
     }
 }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 
@@ -46,6 +47,21 @@ namespace JalviNo.eShop.Pos.ApiServiceClient.Tests
     {
         public Dictionary<string, string> query { get; set; }
         public Dictionary<string, string> headers { get; set; }
+    }
+
+    /// <summary>
+    /// 应答中不是表的类型：记下它是否被创建
+    /// </summary>
+    [Serializable]
+    public class NotATable
+    {
+        public static int Built;
+
+        [OnDeserialized]
+        private void Mark(StreamingContext context)
+        {
+            Built++;
+        }
     }
 
     public class TestFactory : ApiServiceFactoryBase
@@ -130,7 +146,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient.Tests
         }
 
         [Fact]
-        public void FactoryGetsTablesBackAndAnEmptyTableWhenUnreachable()
+        public void FactoryGetsTablesBackAndThrowsWhenUnreachable()
         {
             var factory = new TestFactory(NewApi(), "DownLoad");
             var table = factory.SendRequest<DataTable, List<Goods>>("goods", goods);
@@ -141,8 +157,11 @@ namespace JalviNo.eShop.Pos.ApiServiceClient.Tests
             Assert.Equal(2, set.Tables["all"].Rows.Count);
             Assert.Equal("6901", set.Tables["first"].Rows.Cast<DataRow>().Single()["Code"]);
 
-            var empty = new TestFactory(NewApi(Unreachable), "DownLoad").SendRequest<DataTable>("goods");
-            Assert.Empty(empty.Columns);
+            var lost = new TestFactory(NewApi(Unreachable), "DownLoad");
+            Assert.Throws<Exception>(() => lost.SendRequest<DataTable>("goods"));
+            Assert.Throws<Exception>(() => lost.SendRequest<DataSet>("goods"));
+            Assert.Throws<Exception>(() => lost.SendRequest<DataTable, List<Goods>>("goods", goods));
+            Assert.Throws<Exception>(() => lost.SendRequest<DataSet, List<Goods>>("goods", goods));
         }
 
         [Fact]
@@ -177,6 +196,9 @@ namespace JalviNo.eShop.Pos.ApiServiceClient.Tests
             var ex = Assert.Throws<Exception>(() => api.CreateLicenseServiceUsingWS("Check").WsGetResult());
             Assert.StartsWith("WebService连接Check方法异常：", ex.Message);
             Assert.Contains("LicenseService.asmx/Check", log.Single());
+
+            Exception lost = Assert.Throws<ApiException>(() => NewApi(Unreachable).WSGet("Ping"));
+            Assert.StartsWith("api:Ping请求:", lost.Message);
         }
 
         [Fact]
@@ -189,22 +211,31 @@ namespace JalviNo.eShop.Pos.ApiServiceClient.Tests
         }
 
         [Fact]
-        public void DeserializeReadsBinaryTablesAndFallsBackToJson()
+        public void DeserializeReadsOnlyBinaryTablesAndFallsBackToJson()
         {
             var table = new DataTable();
             table.Columns.Add("Code");
             table.Rows.Add("6901");
-            string base64;
-            using (var stream = new MemoryStream())
-            {
-                new BinaryFormatter().Serialize(stream, table);
-                base64 = Convert.ToBase64String(stream.ToArray());
-            }
+            var base64 = ToBase64(table);
             var api = NewApi();
 
             Assert.Equal("6901", api.Deserialize<DataTable>(api.MakePostData(base64)).Rows[0]["Code"]);
             Assert.Equal("6902", api.Deserialize<DataTable>("[{\"Code\":\"6902\"}]").Rows[0]["Code"]);
             Assert.Equal("6901", api.DeserializeUsingBinary<DataTable>(base64).Rows[0]["Code"]);
+
+            var notATable = ToBase64(new NotATable());
+            Assert.ThrowsAny<Exception>(() => api.Deserialize<DataTable>(api.MakePostData(notATable)));
+            Assert.ThrowsAny<Exception>(() => api.DeserializeUsingBinary<DataTable>(notATable));
+            Assert.Equal(0, NotATable.Built);
+        }
+
+        private static string ToBase64(object graph)
+        {
+            using (var stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, graph);
+                return Convert.ToBase64String(stream.ToArray());
+            }
         }
     }
 }
