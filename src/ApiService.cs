@@ -446,57 +446,24 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
         protected System.Data.DataTable SendRequestReturnDt<R>(string serviceName, R paramsInfo)
          where R : class
         {
-            try
-            {
-                var result = ServiceBuilder<R>(serviceName, paramsInfo).Result<System.Data.DataTable>();
-                return result;
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
-
+            return ServiceBuilder<R>(serviceName, paramsInfo).Result<System.Data.DataTable>();
         }
 
         protected System.Data.DataSet SendRequestReturnDs<R>(string serviceName, R paramsInfo)
            where R : class
         {
-            try
-            {
-                var result = ServiceBuilder<R>(serviceName, paramsInfo).Result<System.Data.DataSet>();
-                return result;
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            return ServiceBuilder<R>(serviceName, paramsInfo).Result<System.Data.DataSet>();
         }
 
 
         protected System.Data.DataTable SendRequestReturnDt(string serviceName)
         {
-            try
-            {
-                var result = ServiceBuilder(serviceName).Result<System.Data.DataTable>();
-                return result;
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            return ServiceBuilder(serviceName).Result<System.Data.DataTable>();
         }
 
         protected System.Data.DataSet SendRequestReturnDs(string serviceName)
         {
-            try
-            {
-                var result = ServiceBuilder(serviceName).Result<System.Data.DataSet>();
-                return result;
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            return ServiceBuilder(serviceName).Result<System.Data.DataSet>();
         }
     }
 }
