@@ -159,8 +159,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
 
         public PosServiceBase CreateDownLoadApiService(string action)
         {
-            PosServiceBase psb = Create(action, "DownLoad");
-            return psb;
+            return Create(action, "DownLoad");
         }
 
         public PosServiceBase CreateUpLoadApiService(string action)
@@ -195,7 +194,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                 xmlDoc.LoadXml(resultXmlStr);
                 var xnl = xmlDoc.SelectNodes("/");
                 var root = xnl[0];
-                var jsonTxt = root.InnerText.ToString();
+                var jsonTxt = root.InnerText;
                 var result = this.Deserialize<T>(jsonTxt);
                 return result;
             }
@@ -226,8 +225,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                 xmlDoc.LoadXml(resultXmlStr);
                 var xnl = xmlDoc.SelectNodes("/");
                 var root = xnl[0];
-                var result = root.InnerText.ToString();
-                return result;
+                return root.InnerText;
             }
             catch (ApiException aex)
             {

@@ -295,15 +295,12 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                     formatter.Binder = new TableSerializationBinder();
                     using (System.IO.Stream ms = new System.IO.MemoryStream(ret))
                     {
-                        var a = formatter.Deserialize(ms);
-                        var dt = (T)a;
-                        return dt;
+                        return (T)formatter.Deserialize(ms);
                     }
                 }
             }
             catch (Exception ex1) { }
-            var repos = serizer.Deserialize(rst, typeof(T));
-            return (T)repos;
+            return (T)serizer.Deserialize(rst, typeof(T));
 
         }
 
@@ -317,9 +314,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                 formatter.Binder = new TableSerializationBinder();
                 using (System.IO.Stream ms = new System.IO.MemoryStream(ret))
                 {
-                    var a = formatter.Deserialize(ms);
-                    var dt = (T)a;
-                    return dt;
+                    return (T)formatter.Deserialize(ms);
                 }
             }
             return default(T);
