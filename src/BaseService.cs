@@ -269,9 +269,9 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                 using (var s = e.Response.GetResponseStream())
                 {
 
-                    using (var ms = new System.IO.StreamReader(s, Encoding.UTF8))
+                    using (var reader = new System.IO.StreamReader(s, Encoding.UTF8))
                     {
-                        return ms.ReadToEnd();
+                        return reader.ReadToEnd();
                     }
                 }
             }
@@ -290,10 +290,10 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                 {
                     var reStr = this.Deserialize<string>(rst);
                     if (string.IsNullOrEmpty(reStr)) return default(T);
-                    byte[] ret = Convert.FromBase64String(reStr);
+                    byte[] bytes = Convert.FromBase64String(reStr);
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                     formatter.Binder = new TableSerializationBinder();
-                    using (System.IO.Stream ms = new System.IO.MemoryStream(ret))
+                    using (System.IO.Stream ms = new System.IO.MemoryStream(bytes))
                     {
                         return (T)formatter.Deserialize(ms);
                     }
@@ -309,10 +309,10 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
         {
             if (typeof(T) == typeof(System.Data.DataTable) || typeof(T) == typeof(System.Data.DataSet))
             {
-                byte[] ret = Convert.FromBase64String(rst);
+                byte[] bytes = Convert.FromBase64String(rst);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 formatter.Binder = new TableSerializationBinder();
-                using (System.IO.Stream ms = new System.IO.MemoryStream(ret))
+                using (System.IO.Stream ms = new System.IO.MemoryStream(bytes))
                 {
                     return (T)formatter.Deserialize(ms);
                 }
