@@ -60,10 +60,6 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
             }
         }
 
-        static ApiService()
-        {
-        }
-
         public static void ApiCompleted()
         {
         }
