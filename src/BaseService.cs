@@ -290,13 +290,7 @@ namespace JalviNo.eShop.Pos.ApiServiceClient
                 {
                     var reStr = this.Deserialize<string>(rst);
                     if (string.IsNullOrEmpty(reStr)) return default(T);
-                    byte[] bytes = Convert.FromBase64String(reStr);
-                    System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                    formatter.Binder = new TableSerializationBinder();
-                    using (System.IO.Stream ms = new System.IO.MemoryStream(bytes))
-                    {
-                        return (T)formatter.Deserialize(ms);
-                    }
+                    return DeserializeUsingBinary<T>(reStr);
                 }
             }
             catch (Exception ex1) { }
